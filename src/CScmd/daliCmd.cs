@@ -1,8 +1,9 @@
-using OBIDISC4NET.CS.InterfaceCommands;            //for accessing reader commands
-using OBIDISC4NET.CS.ReaderModules;
-
 namespace Config
 {
+    enum dali_cmd_number
+    {
+    }
+
     struct daliCmd_t
     {               
         public dali_cmd_number daliCommandNumber;

@@ -284,7 +284,7 @@ namespace Config
                         byte[] sReadData = new byte[64];
                         if (Data != null)
                         {
-                            for (int i = 1, p = 0; i < 65; i++, p++)
+                            for (int i = 1, p = 0; i < 65 && i < Data.Length; i++, p++)
                             {
                                 sReadData[p] = Data[i];
                             }
