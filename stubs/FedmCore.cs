@@ -76,11 +76,8 @@ namespace FEDM.Core
 
     public class IHmTableGroup
     {
-        internal int size;
-
-        public int SetSize(int n)
+        public int SetSize(int n) // the simulated reader keeps no host-mode table
         {
-            size = n;
             return 0;
         }
     }
