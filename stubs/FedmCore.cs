@@ -66,7 +66,7 @@ namespace FEDM.Core
         internal void CheckConnected()
         {
             lastError = ErrorCode.OK;
-            if (!connected || !Stubs.FeigBench.Readers.Contains(deviceID))
+            if (!IPort.IsConnected())
             {
                 lastError = ErrorCode.NOT_CONNECTED;
                 throw new InvalidOperationException(ErrorCode.GetErrorText(lastError));
