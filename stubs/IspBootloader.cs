@@ -30,6 +30,7 @@ namespace Stubs
         public uint[] Config = new uint[2];
         public readonly Dictionary<uint, byte> Flash = new Dictionary<uint, byte>(); // address -> byte
         public volatile bool Started;
+        public int Answers = int.MaxValue; // requests it takes before it falls silent
 
         private readonly bool echo;
         private readonly string dir;
@@ -75,6 +76,8 @@ namespace Stubs
                 if (n < req.Length)
                     continue;
                 n = 0;
+                if (Answers-- <= 0)
+                    continue;
                 byte[] reply = Answer(req);
                 if (reply == null)
                     continue;

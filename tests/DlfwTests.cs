@@ -16,7 +16,7 @@ namespace Config.Tests
 
         static DlfwSta Download(IspBootloader isp, DlfwType type, byte[] firmware, int version, uint[] config = null)
         {
-            using (var port = new SerialPort(isp.HostPort, 115200) { ReadTimeout = 1000 })
+            using (var port = new SerialPort(isp.HostPort, 115200) { ReadTimeout = 100 })
             {
                 var dlfw = new MyDlfw(port, config ?? NewConfig, type, 0);
                 for (int i = 0; i < 100 && dlfw.Dlfw(firmware, version); i++) { }
@@ -62,6 +62,17 @@ namespace Config.Tests
                 byte[] firmware = Firmware.Take(200).ToArray();
                 Assert.Equal(DlfwSta.STA_OK, Download(isp, DlfwType.DLFW_READER, firmware, Version));
                 AssertHolds(isp, 0x08008000, 200);
+            }
+        }
+
+        [Fact]
+        public void DeviceFallingSilentMidTransferEndsInError()
+        {
+            using (var isp = new IspBootloader(false) { DeviceId = NDA102, Version = Version, Config = (uint[])NewConfig.Clone(), Answers = 7 })
+            {
+                Assert.Equal(DlfwSta.STA_ERROR, Download(isp, DlfwType.DLFW_DMX, Firmware, Version));
+                Assert.Equal(48, isp.Flash.Count); // the first packet only
+                Assert.False(isp.Started);
             }
         }
 

@@ -92,12 +92,15 @@ namespace Config.Tests
             Assert.Equal(new byte[] { 0, 0xaa, 0x02, 16,
                 0xE0, 0x02, 0x23, 0, 0, 0, 0, 0x01,
                 0xE0, 0x02, 0x24, 0, 0, 0, 0, 0xA2 }, rx);
+            FeigBench.Tags.Clear(); // taken away
+            Assert.Empty(Send(0xa9, 0x02));
         }
 
         [Theory]
-        [InlineData(true)]  // transparent commands
-        [InlineData(false)] // Read/WriteMultipleBlocks
-        public void WriteThenReadBack16Bytes(bool st25dv)
+        [InlineData(true, 16)]  // transparent commands
+        [InlineData(true, 20)]  // one block past the fourth
+        [InlineData(false, 16)] // Read/WriteMultipleBlocks
+        public void WriteThenReadBack(bool st25dv, byte count)
         {
             byte[] memory = new byte[256];
             string idd = "E0022400000000A2";
@@ -105,16 +108,16 @@ namespace Config.Tests
             Open();
             Send(0xa9, 0x02);
             byte[] uid = { 0xE0, 0x02, 0x24, 0, 0, 0, 0, 0xA2 };
-            byte[] data = new byte[16];
+            byte[] data = new byte[count];
             for (int i = 0; i < data.Length; i++)
                 data[i] = (byte)(0x30 + i);
 
             byte[] wr = Send(0xa7, 0x03, uid.Concat(new byte[] { 32, 0 }).Concat(data).ToArray());
-            byte[] rd = Send(0xa9, 0x03, uid.Concat(new byte[] { 32, 0, 16 }).ToArray());
+            byte[] rd = Send(0xa9, 0x03, uid.Concat(new byte[] { 32, 0, count }).ToArray());
 
             Assert.Equal(new byte[] { 0, 0xa8, 0x03, 11 }.Concat(uid).Concat(new byte[] { 32, 0, 0 }), wr);
-            Assert.Equal(data, memory.Skip(32).Take(16));
-            Assert.Equal(new byte[] { 0, 0xaa, 0x03, 26 }.Concat(uid).Concat(new byte[] { 32, 0 }).Concat(data), rd);
+            Assert.Equal(data, memory.Skip(32).Take(count));
+            Assert.Equal(new byte[] { 0, 0xaa, 0x03, (byte)(10 + count) }.Concat(uid).Concat(new byte[] { 32, 0 }).Concat(data), rd);
             uid[7] = 0xA3; // not in the field
             Assert.Empty(Send(0xa9, 0x03, uid.Concat(new byte[] { 32, 0, 16 }).ToArray()));
         }

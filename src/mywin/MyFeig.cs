@@ -194,8 +194,7 @@ namespace Config
                 int j = 0;
                 iReader.ICmd.SendProtocol(0x69);
                 iTagList = iReader.ITag.Inventory(true, 0x00, 1);
-                if (iTagList.Count > 0)
-                    listTagHandler = iTagList.Values;
+                listTagHandler = iTagList.Values;
                 if (listTagHandler == null)
                     return n;
                 foreach (TH_Base t in listTagHandler)
@@ -384,7 +383,7 @@ namespace Config
                         UInt32 j = 0;
                         UInt32 blksz = 4;
                         int ret=0;
-                        for (int i = 0; i < pBlock.num/4; i++)
+                        for (int i = 0; i < (pBlock.num + 3)/4; i++)
                         {
                             SendBuffer[0] = 0x22;
                             SendBuffer[1] = 0x34; // Write Single Block command
@@ -398,7 +397,7 @@ namespace Config
                             SendBuffer[9] = UID[0];
                             SendBuffer[10] = (byte)(StartAt & 0xff);
                             SendBuffer[11] = (byte)(StartAt >> 8) ;
-                            SendBuffer[12] = 3;
+                            SendBuffer[12] = (byte)(Math.Min(pBlock.num - i * 4, 4) - 1);
                             SendBuffer[13] = 0;
                             SendBuffer[14] = pBlock.block[j++];
                             SendBuffer[15] = pBlock.block[j++];

@@ -687,7 +687,7 @@ namespace Config
                         m_EndAddr += m_wlen;
                         dlfwSta = DlfwSta.STA_TX_NEXT_APROM;
                     }
-                    else
+                    else if (dlfwSta != DlfwSta.STA_ERROR)
                     {
                         dlfwSta = DlfwSta.STA_TX_LAST_APROM;
                     }
