@@ -198,8 +198,8 @@ namespace Config
                     serialPort1.Open();
                 }
 
-                uint uIndex;
-                uint uLen;
+                uint uCheckSum;
+                uint uPackNo;
                 int i0 = 0;
                 int delayMS;
                 i0 = (rxLen > txLen) ? (rxLen - 16) : (0);
@@ -218,15 +218,14 @@ namespace Config
                 iRet = serialPort1.Read(m_acBuffer, 0, rxLen);
                 if (iRet <= i0)
                     return false;
-                i0 = (i0);
-                buf2val(m_acBuffer, i0 + 0, 2, out uIndex);
-                buf2val(m_acBuffer, i0 + 4, 4, out uLen);
+                buf2val(m_acBuffer, i0 + 0, 2, out uCheckSum);
+                buf2val(m_acBuffer, i0 + 4, 4, out uPackNo);
 
-                if (iRet >= (0 + 8))
+                if (iRet >= 8)
                 {
-                    if (bCheckIndex == false || uLen == m_uCmdIndex - 1)
+                    if (bCheckIndex == false || uPackNo == m_uCmdIndex - 1)
                     {
-                        if (uIndex == m_usCheckSum)
+                        if (uCheckSum == m_usCheckSum)
                         {
                             if (maxLen > iRet - 8 - i0)
                             {
@@ -234,7 +233,7 @@ namespace Config
                             }
                             if (buf!=null && maxLen>0)
                             {
-                                buf2buf(buf, 0, m_acBuffer, (int)i0 + 8, maxLen);
+                                buf2buf(buf, 0, m_acBuffer, i0 + 8, maxLen);
                             }
                             return true;
                         }
@@ -244,7 +243,7 @@ namespace Config
             }
             catch (Exception ex)
             {
-                MyUtil .DisplayException("MyDlfw", ex);
+                MyUtil.DisplayException("MyDlfw", ex);
                 return false;
             }
         }
@@ -262,24 +261,24 @@ namespace Config
                 var wlen = dwLen;
                 if (wlen > bufLen - 8)
                     wlen = bufLen - 8;
-                setbuf(m_acBuffer, (0), m_acBuffer.Length);
+                setbuf(m_acBuffer, 0, m_acBuffer.Length);
                 val2buf(m_acBuffer, 0, 4, uCmd);
                 val2buf(m_acBuffer, 4, 4, m_uCmdIndex);
                 if (buf!=null&&wlen>0)
                 {
-                    buf2buf(m_acBuffer, 8, buf, 0, (int)wlen);
+                    buf2buf(m_acBuffer, 8, buf, 0, wlen);
                 }
                 m_usCheckSum = Checksum(m_acBuffer, 0, bufLen);
 
                 serialPort1.DiscardInBuffer();
-                serialPort1.Write(m_acBuffer, 0, (int)bufLen);
+                serialPort1.Write(m_acBuffer, 0, bufLen);
 
                 m_uCmdIndex += 2;
                 return true;
             }
             catch (Exception ex)
             {
-                MyUtil .DisplayException("MyDlfw", ex);
+                MyUtil.DisplayException("MyDlfw", ex);
                 return false;
             }
         }
