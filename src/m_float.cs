@@ -52,7 +52,7 @@ namespace Config
             uint f;
             if (bfloat == true)
             {
-                f = (uint)(i * 10);
+                f = i * 10;
                 f = uint2float(f);
                 ui = getUnit(f);
             }
@@ -68,7 +68,7 @@ namespace Config
             uint f;
             if (bfloat == true)
             {
-                f = (uint)(i * 10);
+                f = i * 10;
                 f = uint2float(f);
                 ui2 = getUnit(f);
             }
@@ -84,7 +84,7 @@ namespace Config
             uint f;
             if (bfloat == true)
             {
-                f = (uint)(i * 10);
+                f = i * 10;
                 f = uint2float(f);
                 ui_in = getUnit(f);
             }
@@ -104,7 +104,7 @@ namespace Config
             uint f;
             if (bfloat == true)
             {
-                f = (uint)(v * 1000);
+                f = v * 1000;
                 f = uint2float(f);
                 uv = getUnit(f);
             }
@@ -120,7 +120,7 @@ namespace Config
             uint f;
             if (bfloat == true)
             {
-                f = (uint)(v * 1000);
+                f = v * 1000;
                 f = uint2float(f);
                 uv2 = getUnit(f);
             }
@@ -136,7 +136,7 @@ namespace Config
             uint f;
             if (bfloat == true)
             {
-                f = (uint)(v * 1000);
+                f = v * 1000;
                 f = uint2float(f);
                 uv_in = getUnit(f);
             }
@@ -207,7 +207,7 @@ namespace Config
                 f = (v << 4);
             }
             float fd;
-            fd = (float)f;
+            fd = f;
             fd /= 100;
             f = (uint)Math.Round(fd, 0, MidpointRounding.AwayFromZero);
             return f;
