@@ -167,7 +167,6 @@ namespace FEDM.Core.TagHandler
         }
 
         public string GetIDD() { return idd; }
-        public abstract uint GetTagHandlerType();
     }
 
     public class TH_ISO15693_STM : TH_Base
@@ -175,8 +174,6 @@ namespace FEDM.Core.TagHandler
         public const uint BLOCK_SIZE = 4;
 
         public TH_ISO15693_STM(string idd, byte[] memory) : base(idd, memory) { }
-
-        public override uint GetTagHandlerType() { return 0x1501; }
 
         private uint Status(uint status)
         {
@@ -244,8 +241,6 @@ namespace FEDM.Core.TagHandler
     public class TH_ISO15693_STM_ST25DVxxK : TH_ISO15693_STM
     {
         public TH_ISO15693_STM_ST25DVxxK(string idd, byte[] memory) : base(idd, memory) { }
-
-        public override uint GetTagHandlerType() { return 0x1502; }
     }
 }
 

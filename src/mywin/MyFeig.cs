@@ -53,7 +53,7 @@ namespace Config
             if (iReader != null)
             {
                 int iRes = iReader.IHmTable.SetSize(50);
-                bInitDev = (iRes == (int)0);
+                bInitDev = (iRes == 0);
             }
         }
 
@@ -199,7 +199,6 @@ namespace Config
                     return n;
                 foreach (TH_Base t in listTagHandler)
                 {
-                    uint m = t.GetTagHandlerType();
                     string sUid = t.GetIDD();
                     byte[] buf = HexConvert.HexStringToByteArray(sUid, 0, 16);
                     j = MyUtil.buf2buf(buf_uid, j, buf, 0, 8);
@@ -258,7 +257,7 @@ namespace Config
                         byte[] Data = null;
                         int j = 0;
                         byte[] buf_data = pBlock.block;
-                        byte Flags = (byte)1;
+                        byte Flags = 1;
                         UInt32 rTimeout = 0x218;
                         UInt32 rLength = 0;
                         UInt32 Option = 0;
@@ -363,7 +362,6 @@ namespace Config
             {
                 foreach (TH_Base t in listTagHandler)
                 {
-                    uint banditi = t.GetTagHandlerType();
                     string sUid = t.GetIDD();
                     byte[] buf = HexConvert.HexStringToByteArray(sUid, 0, 16);
                     if (!MyUtil.isEqual(buf, pUid, 8))
