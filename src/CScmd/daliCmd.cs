@@ -14,16 +14,15 @@ namespace Config
         public bool daliNeedsValue;
         public bool daliExpectedResponse;
 
-        public daliCmd_t(dali_cmd_number p1, string p2, byte p3, byte p4, bool p5, bool p6, bool p7)
+        public daliCmd_t(dali_cmd_number number, string name, byte addr, byte code, bool needsAddressing, bool needsValue, bool expectedResponse)
         {
-            daliCommandNumber = p1;
-            daliCommandName = p2;
-            daliCommandAddr = p3;
-            daliCommandCode = p4;
-            daliNeedsAddressing = p5;
-            daliNeedsValue = p6;
-            daliExpectedResponse = p7;
-            return;
+            daliCommandNumber = number;
+            daliCommandName = name;
+            daliCommandAddr = addr;
+            daliCommandCode = code;
+            daliNeedsAddressing = needsAddressing;
+            daliNeedsValue = needsValue;
+            daliExpectedResponse = expectedResponse;
         }
     }
 }
